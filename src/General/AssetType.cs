@@ -1,0 +1,9 @@
+namespace Gashappon.General
+{
+	public enum AssetType
+	{
+		Worlds,
+		Levels,
+		Characters
+	}
+}

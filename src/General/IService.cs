@@ -1,0 +1,11 @@
+namespace Gashappon.General
+{
+    public interface IService
+    {
+        bool NeedsUpdate { get; }
+
+        IService Start();
+
+        void Update(float deltaTime);
+    }
+}

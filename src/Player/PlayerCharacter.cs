@@ -1,0 +1,48 @@
+using Mesh = UnityEngine.Mesh;
+using GameObject = UnityEngine.GameObject;
+using Animator = UnityEngine.Animator;
+using MonoBehaviour = UnityEngine.MonoBehaviour;
+using Rigidbody = UnityEngine.Rigidbody;
+using Quaternion = UnityEngine.Quaternion;
+using Time = UnityEngine.Time;
+using Vector3 = UnityEngine.Vector3;
+using Mathf = UnityEngine.Mathf;
+using SerializeField = UnityEngine.SerializeField;
+
+namespace Gashappon.Player
+{
+    public class PlayerCharacter : MonoBehaviour
+    {
+        [SerializeField]
+        private float _rotationDampening = 1f;
+
+        private Rigidbody _ball;
+        private Animator _animator;
+
+        public PlayerCharacter Initialize(PlayerMovement movement)
+        {
+            _ball = movement.BallBody;
+            var followTransform = gameObject.AddComponent<FollowTransform>();
+            followTransform.SetFollowTarget(movement.BallBody.transform);
+            return this;
+        }
+
+        private void Awake()
+        {
+            _animator = GetComponentInChildren<Animator>();
+        }
+
+        private void LateUpdate()
+        {
+            _animator.SetFloat("Speed", _ball.velocity.magnitude);
+
+            _animator.SetBool("Falling", Mathf.Abs(_ball.velocity.y) > PlayerMovement.FALL_MAGNITUDE);
+
+            var angle = new Vector3(_ball.velocity.x, 0f, _ball.velocity.z);
+            if (angle != Vector3.zero) {
+                var lookRotation = Quaternion.LookRotation(angle);
+                transform.rotation = Quaternion.Slerp(transform.rotation, lookRotation, Time.deltaTime * _rotationDampening);
+            }
+        }
+    }
+}
