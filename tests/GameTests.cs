@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Gashappon.Example;
 using Gashappon.General;
 using Gashappon.InGame;
@@ -100,6 +102,43 @@ namespace Gashappon.Tests
             Assert.Equal("Assets/Worlds/world-1.unity", world.GetScenePath());
             Assert.False(world.IsSceneLoaded());
         }
+
+        [Fact]
+        public void BundlesLiveWhileTheirHandlesDo()
+        {
+            Start("", CHARACTER);
+            var assets = Game.GetService<AssetService>();
+            var unloaded = new List<string>();
+            assets.BundleUnloaded += unloaded.Add;
+            var character = (CharacterMetadata)assets.GetAssetDatabase(AssetType.Characters)[CHARACTER];
+            var level = (LevelMetadata)assets.GetAssetDatabase(AssetType.Levels)[LEVEL];
+            var world = (WorldMetadata)assets.GetAssetDatabase(AssetType.Worlds)[WORLD];
+
+            Drop(() => assets.LoadCharacter(character, true));
+            Assert.Equal(new[] { CHARACTER }, unloaded);
+            var kept = assets.LoadCharacter(character, true);
+            var keptLevel = assets.LoadLevel(level, true);
+            Drop(() => assets.LoadWorld(world));
+            assets.UnloadUnusedBundles();
+            Assert.Equal((true, true, true), (Bundles[CHARACTER].isLoaded, Bundles[LEVEL].isLoaded, Bundles[WORLD].isLoaded));
+
+            assets.ForceUnloadBundle(character);
+            Assert.Null(kept.GetCharacter());
+            assets.ForceUnloadBundle(level);
+            Assert.Equal("", keptLevel.GetScenePath());
+            Assert.False(keptLevel.IsSceneLoaded());
+        }
+
+        /// <summary>Makes a handle in a call of its own, drops it and collects it</summary>
+        private static void Drop(Func<BundleHandle> load)
+        {
+            Make(load);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Make(Func<BundleHandle> load) => load();
 
         [Fact]
         public void InputConfigIsTheDefaultUntilSavedAndTheSavedOneOutsideTheEditor()

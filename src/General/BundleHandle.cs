@@ -23,7 +23,9 @@ namespace Gashappon.General
             BundleId = id;
             IsValid = true;
             _ref = reference;
-            Game.GetService<AssetService>().BundleUnloaded += OnBundleUnloaded;
+            // Reached through a weak reference, so that the service does not keep the handle alive
+            var handle = new WeakReference<BundleHandle>(this);
+            Game.GetService<AssetService>().BundleUnloaded += id => { if (handle.TryGetTarget(out var h)) h.OnBundleUnloaded(id); };
         }
 
         ~BundleHandle()
