@@ -8,6 +8,7 @@ using Gashappon.General;
 using Gashappon.InGame;
 using Gashappon.Player;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using static Gashappon.Example.ExampleContent;
 using Object = UnityEngine.Object;
@@ -93,7 +94,7 @@ namespace Gashappon.Tests
             SceneBundleHandle world = null;
             assets.LoadWorldAsync((WorldMetadata)assets.GetAssetDatabase(AssetType.Worlds)[WORLD], h => world = h);
 
-            UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(level.GetScenePath(), UnityEngine.SceneManagement.LoadSceneMode.Additive);
+            SceneManager.LoadSceneAsync(level.GetScenePath(), LoadSceneMode.Additive);
             Assert.False(level.IsSceneLoaded());
             Frames(1);
 
@@ -241,6 +242,56 @@ namespace Gashappon.Tests
             Ball.BallBody.velocity = new Vector3(0f, -8f, 0f);
             Frames(1);
             Assert.True(animator.GetBool("Falling"));
+        }
+
+        [Fact]
+        public void LevelRulesReachTheGameModeThroughLevelAndKillBox()
+        {
+            Start(SHORT_LEVEL, CHARACTER);
+            Frames(4);
+            new GameObject("Bare").AddComponent<KillBox>().GetComponent<BoxCollider>().isTrigger = true;
+            var stranger = new GameObject("Stranger").AddComponent<Rigidbody>();
+            stranger.gameObject.AddComponent<Collider>();
+            Ball.BallBody.velocity = new Vector3(0f, 0f, 1f);
+            Frames(1);
+
+            stranger.transform.position = new Vector3(0f, 0f, 30f);
+            Frames(1);
+            Assert.Contains("[Killbox] No fallout action setup, cannot call it!", _errors.ToString());
+            Assert.True(Ball.transform.position.z > Spawn.z);
+            Ball.transform.position = new Vector3(0f, 1f, 30f);
+            Frames(1);
+            AssertNear(Spawn, Ball.transform.position);
+            Assert.Equal(Vector3.zero, Ball.BallBody.velocity);
+
+            Frames(140);
+            Assert.NotNull(Ball);
+            Frames(10);
+            Assert.Null(Ball);
+
+            Start(LEVEL, CHARACTER);
+            Frames(4);
+            Input.PressKey(KeyCode.C);
+            Frames(1);
+            Assert.Null(Ball);
+        }
+
+        [Fact]
+        public void EndingTheGameRemovesItAndItsBundlesOnceCollected()
+        {
+            Start(LEVEL, CHARACTER);
+            Frames(4);
+            Game.GameMode.LevelComplete();
+            Frames(1);
+
+            Assert.Equal(1, SceneManager.sceneCount);
+            Assert.Null(Object.FindObjectOfType<CoroutineRunner>());
+            Assert.Null(Object.FindObjectOfType<PlayerCharacter>());
+            Assert.Null(Object.FindObjectOfType<PlayerCamera>());
+            Assert.Null(Ball);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(Bundles[LEVEL].isLoaded || Bundles[WORLD].isLoaded || Bundles[CHARACTER].isLoaded);
         }
 
         [Fact]

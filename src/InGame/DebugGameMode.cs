@@ -54,17 +54,19 @@ namespace Gashappon.InGame
 
         public void LevelComplete()
         {
-
+            EndGame();
         }
 
         public void LevelFallout()
         {
-
+            _movement.transform.position = CurrentLevel.SpawnPoint.position;
+            _movement.transform.rotation = CurrentLevel.SpawnPoint.rotation;
+            _movement.BallBody.velocity = Vector3.zero;
         }
 
         public void LevelTimeout()
         {
-
+            EndGame();
         }
 
         public void EndGame()
