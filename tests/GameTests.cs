@@ -178,6 +178,17 @@ namespace Gashappon.Tests
         }
 
         [Fact]
+        public void DebugStartInAnOpenLevelLoadsItsWorldAndSpawnsThePlayer()
+        {
+            Start(SHORT_LEVEL, CHARACTER, alreadyInLevel: true);
+            Frames(3);
+
+            Assert.True(Bundles[WORLD].isLoaded);
+            Assert.False(Bundles[SHORT_LEVEL].isLoaded);
+            AssertNear(Spawn, Ball.transform.position);
+        }
+
+        [Fact]
         public void DebugStartWithoutLevelLoadsNothing()
         {
             Start("", CHARACTER);

@@ -77,8 +77,8 @@ namespace Gashappon.InGame
             Object.Destroy(_coroutineRunner.gameObject);
 
             // Remove all references to the level data and handles
+            SceneManager.UnloadSceneAsync(CurrentLevel.gameObject.scene);
             CurrentLevel = null;
-            SceneManager.UnloadSceneAsync(_levelHandle.GetScene());
             _levelHandle = null;
             SceneManager.UnloadSceneAsync(_worldHandle.GetScene());
             _worldHandle = null;

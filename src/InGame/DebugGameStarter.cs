@@ -25,7 +25,7 @@ namespace Gashappon.InGame
             var gameMode = new DebugGameMode()
             {
                 CharacterId = _characterToLoad,
-                LevelId = _alreadyInLevel ? "" : _levelToLoad,
+                LevelId = _levelToLoad,
                 CurrentLevel = _alreadyInLevel ? FindObjectOfType<Level>() : null,
             };
             gameMode.SetupGameplay(_movementPrefab, _cameraPrefab);
