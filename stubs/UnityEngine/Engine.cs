@@ -215,7 +215,7 @@ namespace UnityEngine
         public static void SetAxis(string axisName, float value) => _axes[axisName] = value;
         public static void PressKey(KeyCode key) => KeysDown.Add(key);
 
-        public static void Reset()
+        internal static void Reset()
         {
             _axes.Clear();
             KeysDown.Clear();
