@@ -171,9 +171,12 @@ namespace UnityEngine.SceneManagement
                 Building = null;
             }
             scene.Loaded = true;
-            foreach (var root in Host.Objects.Where(o => o._scene == scene && o.transform.parent == null).ToList())
+            foreach (var root in Roots(scene).ToList())
                 root.Wake();
         }
+
+        private static IEnumerable<GameObject> Roots(SceneData scene) =>
+            Host.Objects.Where(o => o._scene == scene && o.transform.parent == null);
 
         /// <summary>The scene is gone at once, its objects at the end of the frame</summary>
         public static AsyncOperation UnloadSceneAsync(Scene scene)
@@ -190,7 +193,7 @@ namespace UnityEngine.SceneManagement
         private static void Unload(SceneData scene)
         {
             Scenes.Remove(scene);
-            Host.Doomed.AddRange(Host.Objects.Where(o => o._scene == scene && o.transform.parent == null));
+            Host.Doomed.AddRange(Roots(scene));
             if (Active == scene)
                 Active = Scenes.FirstOrDefault(s => s.Loaded);
         }
