@@ -91,8 +91,10 @@ namespace Gashappon.Tests
             Start("", CHARACTER);
             var assets = Game.GetService<AssetService>();
             var level = assets.LoadLevel((LevelMetadata)assets.GetAssetDatabase(AssetType.Levels)[LEVEL]);
-            SceneBundleHandle world = null;
-            assets.LoadWorldAsync((WorldMetadata)assets.GetAssetDatabase(AssetType.Worlds)[WORLD], h => world = h);
+            var worldMeta = (WorldMetadata)assets.GetAssetDatabase(AssetType.Worlds)[WORLD];
+            SceneBundleHandle world = null, again = null;
+            assets.LoadWorldAsync(worldMeta, h => world = h);
+            assets.LoadWorldAsync(worldMeta, h => again = h);
 
             SceneManager.LoadSceneAsync(level.GetScenePath(), LoadSceneMode.Additive);
             Assert.False(level.IsSceneLoaded());
@@ -101,7 +103,9 @@ namespace Gashappon.Tests
             Assert.Equal("Assets/Levels/level-1.unity", level.GetScene().path);
             Assert.True(level.IsSceneLoaded());
             Assert.Equal("Assets/Worlds/world-1.unity", world.GetScenePath());
+            Assert.Equal(world.GetScenePath(), again.GetScenePath());
             Assert.False(world.IsSceneLoaded());
+            Assert.DoesNotContain("[AssetBundle] Unable to load", _errors.ToString());
         }
 
         [Fact]
@@ -111,6 +115,8 @@ namespace Gashappon.Tests
             var assets = Game.GetService<AssetService>();
             var unloaded = new List<string>();
             assets.BundleUnloaded += unloaded.Add;
+            var threads = new HashSet<int>();
+            assets.BundleUnloaded += _ => threads.Add(Environment.CurrentManagedThreadId);
             var character = (CharacterMetadata)assets.GetAssetDatabase(AssetType.Characters)[CHARACTER];
             var level = (LevelMetadata)assets.GetAssetDatabase(AssetType.Levels)[LEVEL];
             var world = (WorldMetadata)assets.GetAssetDatabase(AssetType.Worlds)[WORLD];
@@ -128,14 +134,17 @@ namespace Gashappon.Tests
             assets.ForceUnloadBundle(level);
             Assert.Equal("", keptLevel.GetScenePath());
             Assert.False(keptLevel.IsSceneLoaded());
+            Assert.Null(kept.GetCharacter());
+            Assert.Equal(new[] { Environment.CurrentManagedThreadId }, threads);
         }
 
-        /// <summary>Makes a handle in a call of its own, drops it and collects it</summary>
+        /// <summary>Makes a handle in a call of its own, drops it, collects it and runs the frame that releases it</summary>
         private static void Drop(Func<BundleHandle> load)
         {
             Make(load);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Host.Frame();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -285,6 +294,13 @@ namespace Gashappon.Tests
             Input.PressKey(KeyCode.C);
             Frames(1);
             Assert.Null(Ball);
+
+            Start(SHORT_LEVEL, CHARACTER);
+            Frames(152);
+            Input.PressKey(KeyCode.C);
+            Frames(1);
+            Assert.Null(Ball);
+            Assert.DoesNotContain("Exception", _errors.ToString());
         }
 
         [Fact]
@@ -302,6 +318,7 @@ namespace Gashappon.Tests
             Assert.Null(Ball);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Frames(1);
             Assert.False(Bundles[LEVEL].isLoaded || Bundles[WORLD].isLoaded || Bundles[CHARACTER].isLoaded);
         }
 

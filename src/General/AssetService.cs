@@ -17,6 +17,7 @@ namespace Gashappon.General
         private Dictionary<AssetType, Dictionary<string, AssetMetadata>> _assetDatabases;
 
         private Dictionary<string, ActiveBundle> _activeBundles;
+        private Dictionary<string, AssetBundleCreateRequest> _loadingBundles;
 
         public bool NeedsUpdate => false;
 
@@ -35,6 +36,7 @@ namespace Gashappon.General
 
             // Prepare active bundle list
 			_activeBundles = new Dictionary<string, ActiveBundle>();
+			_loadingBundles = new Dictionary<string, AssetBundleCreateRequest>();
 
 			// Prepare the destroy callback for the handles
 			BundleHandle.HandleDestroyed += OnHandleDestroyed;
@@ -143,14 +145,23 @@ namespace Gashappon.General
             if (!_activeBundles.TryGetValue(meta.BundleId, out var newBundle))
             {
                 var bundlePath = Path.Combine(_bundlesFolder, meta.BundleId);
-                var async = AssetBundle.LoadFromFileAsync(bundlePath);
+                // A load of this bundle already under way is shared, the file is loaded once
+                if (!_loadingBundles.TryGetValue(meta.BundleId, out var async))
+                {
+                    async = AssetBundle.LoadFromFileAsync(bundlePath);
+                    _loadingBundles.Add(meta.BundleId, async);
+                }
                 async.completed += (ao) =>
                 {
                     var req = ao as AssetBundleCreateRequest;
-                    newBundle = new ActiveBundle(req.assetBundle, autoUnload);
+                    _loadingBundles.Remove(meta.BundleId);
+                    if (!_activeBundles.TryGetValue(meta.BundleId, out newBundle))
+                    {
+                        newBundle = new ActiveBundle(req.assetBundle, autoUnload);
+                    }
                     newBundle.RefCount++;
 
-                    _activeBundles.Add(meta.BundleId, newBundle);
+                    _activeBundles[meta.BundleId] = newBundle;
                     callback.Invoke(newBundle);
                 };
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -15,6 +16,9 @@ namespace Gashappon.General
 
         protected AssetBundle _ref;
 
+        // The main thread, where the service is told of the handle's end
+        private readonly SynchronizationContext _mainThread = SynchronizationContext.Current;
+
         public string BundleId { get; protected set; }
         public bool IsValid { get; protected set; }
 
@@ -30,12 +34,13 @@ namespace Gashappon.General
 
         ~BundleHandle()
         {
-            HandleDestroyed.Invoke(BundleId);
+            // Finalizers run on a thread of their own
+            _mainThread.Post(id => HandleDestroyed.Invoke((string)id), BundleId);
         }
 
         private void OnBundleUnloaded(string bundleId)
         {
-            IsValid = BundleId != bundleId;
+            IsValid &= BundleId != bundleId;
         }
     }
 

@@ -21,13 +21,15 @@ namespace Gashappon.InGame
 
         private void Update()
         {
+            // The level ends once, while its scene unloads over the next frames
             if (Input.GetKeyDown(KeyCode.C))
             {
+                enabled = false;
                 Game.GameMode.LevelComplete();
             }
-
-            if (Time.time > _timeout)
+            else if (Time.time > _timeout)
             {
+                enabled = false;
                 Game.GameMode.LevelTimeout();
             }
         }

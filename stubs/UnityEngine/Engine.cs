@@ -2,11 +2,13 @@
 // physics), time, input, logs, data folders, resources, JSON and the attributes the game uses.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Threading;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -19,7 +21,16 @@ namespace UnityEngine
         internal static readonly List<AsyncOperation> Pending = new List<AsyncOperation>();
         private static readonly List<Routine> _routines = new List<Routine>();
         private static readonly HashSet<(BoxCollider, Rigidbody)> _inside = new HashSet<(BoxCollider, Rigidbody)>();
+        private static readonly MainThreadContext _mainThread = new MainThreadContext();
         private static int _frame;
+
+        /// <summary>The main thread's context: what other threads post to it runs in a later frame, after the coroutines</summary>
+        private class MainThreadContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<(SendOrPostCallback Callback, object State)> Posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue((d, state));
+        }
 
         private class Routine
         {
@@ -39,6 +50,7 @@ namespace UnityEngine
                 .Select(m => (Method: m, Attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethod>()))
                 .Where(m => m.Attribute != null)
                 .OrderBy(m => m.Attribute.LoadType != RuntimeInitializeLoadType.BeforeSceneLoad);
+            SynchronizationContext.SetSynchronizationContext(_mainThread);
             foreach (var (method, _) in methods.ToList())
                 method.Invoke(null, null);
             var firstScene = SceneManager.LoadSceneAsync(firstScenePath, LoadSceneMode.Single);
@@ -46,7 +58,7 @@ namespace UnityEngine
             firstScene.Complete();
         }
 
-        /// <summary>One frame: async operations done, Start, FixedUpdate, physics, Update, coroutines, LateUpdate, destruction</summary>
+        /// <summary>One frame: async operations done, Start, FixedUpdate, physics, Update, coroutines, posted work, LateUpdate, destruction</summary>
         public static void Frame()
         {
             _frame++;
@@ -67,6 +79,8 @@ namespace UnityEngine
                 if (_routines.Contains(routine) && routine.Frame != _frame && !(routine.Wait is AsyncOperation { isDone: false }))
                     Step(routine);
             }
+            while (_mainThread.Posted.TryDequeue(out var post))
+                Guard(() => post.Callback(post.State));
             SendAll("LateUpdate");
             foreach (var obj in Doomed.ToList())
                 DestroyNow(obj);
@@ -74,11 +88,12 @@ namespace UnityEngine
             Input.KeysDown.Clear();
         }
 
-        /// <summary>Forgets every object, scene, bundle and input, after the handles of earlier runs are finalized</summary>
+        /// <summary>Forgets every object, scene, bundle and input, after the handles of earlier runs are finalized, and drops what they posted</summary>
         public static void Reset()
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            _mainThread.Posted.Clear();
             Objects.Clear();
             Doomed.Clear();
             Pending.Clear();
@@ -116,7 +131,7 @@ namespace UnityEngine
 
         private static void SendAll(string message)
         {
-            foreach (var behaviour in Live<MonoBehaviour>().Where(b => b._started).ToList())
+            foreach (var behaviour in Live<MonoBehaviour>().Where(b => b._started && b.enabled).ToList())
                 Send(behaviour, message);
         }
 

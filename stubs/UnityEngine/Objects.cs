@@ -156,6 +156,9 @@ namespace UnityEngine
     {
         internal bool _started;
 
+        /// <summary>A disabled behaviour gets no more updates</summary>
+        public bool enabled { get; set; } = true;
+
         public void StartCoroutine(IEnumerator routine) => Host.StartCoroutine(this, routine);
 
         public void StopAllCoroutines() => Host.StopCoroutines(this);
