@@ -1,13 +1,4 @@
-using Mesh = UnityEngine.Mesh;
-using GameObject = UnityEngine.GameObject;
-using Animator = UnityEngine.Animator;
-using MonoBehaviour = UnityEngine.MonoBehaviour;
-using Rigidbody = UnityEngine.Rigidbody;
-using Quaternion = UnityEngine.Quaternion;
-using Time = UnityEngine.Time;
-using Vector3 = UnityEngine.Vector3;
-using Mathf = UnityEngine.Mathf;
-using SerializeField = UnityEngine.SerializeField;
+using UnityEngine;
 
 namespace Gashappon.Player
 {

@@ -42,10 +42,6 @@ namespace UnityEngine
     {
     }
 
-    public class Mesh : Object
-    {
-    }
-
     public sealed class GameObject : Object
     {
         internal SceneData _scene;
