@@ -1,4 +1,5 @@
 using Gashappon.General;
+using Gashappon.InGame;
 using UnityEngine;
 
 namespace Gashappon.Player
@@ -48,7 +49,7 @@ namespace Gashappon.Player
             } else if (_camSpinProgress < -1f) {
                 _camSpinProgress += 1f;
             }
-            return Quaternion.Euler(0f, 360f * _camSpinProgress, 0f);
+            return Quaternion.Euler(0f, GameConstants.FULL_TURN * _camSpinProgress, 0f);
         }
 
         private Quaternion GetCameraOrientation(Vector2 moveAxes)
