@@ -60,22 +60,19 @@ namespace Gashappon.General
         public CharacterHandle LoadCharacter(CharacterMetadata meta, bool autoUnload = false)
         {
             var activeBundle = LoadAsset(meta, autoUnload);
-            var handle = new CharacterHandle(meta.BundleId, activeBundle.Bundle);
-            return handle;
+            return new CharacterHandle(meta.BundleId, activeBundle.Bundle);
         }
 
         public SceneBundleHandle LoadLevel(LevelMetadata meta, bool autoUnload = false)
         {
             var activeBundle = LoadAsset(meta, autoUnload);
-            var handle = new SceneBundleHandle(meta.BundleId, activeBundle.Bundle);
-            return handle;
+            return new SceneBundleHandle(meta.BundleId, activeBundle.Bundle);
         }
 
         public SceneBundleHandle LoadWorld(WorldMetadata meta, bool autoUnload = false)
         {
             var activeBundle = LoadAsset(meta, autoUnload);
-            var handle = new SceneBundleHandle(meta.BundleId, activeBundle.Bundle);
-            return handle;
+            return new SceneBundleHandle(meta.BundleId, activeBundle.Bundle);
         }
 
         public void LoadCharacterAsync(CharacterMetadata meta, Action<CharacterHandle> callback, bool autoUnload = false)
